@@ -108,10 +108,10 @@ namespace bibunsho
             return (s) =>
             {
                 if(s == null) return;
-                // Collapsing "\r\n" first keeps it from doubling, so both "\r\n" and a bare "\n"
-                // end up as "\r\n".
+                // Collapsing "\r\n" first keeps it from doubling, so "\r\n", a bare "\r" and a bare
+                // "\n" all end up as "\r\n".
                 s = s.Replace("\r\n", "\n");
-                s = s.Replace("\r", "\r\n");
+                s = s.Replace("\r", "\n");
                 s = s.Replace("\n", "\r\n");
                 if (logwriter != null)
                 {
@@ -429,8 +429,8 @@ namespace bibunsho
                 }
                 catch (Exception e1)
                 {
-                    // File.Copy with overwrite is the second attempt. If it also fails, tempuse is
-                    // cleared so later cleanup skips the temp folder.
+                    // File.Copy with overwrite is the second attempt. If it also fails, the original
+                    // image is used and tempuse is cleared so later cleanup skips the temp folder.
                     try
                     {
                         msgf.Invoke("コピーにいったん失敗。別モードでのコピーを試行します。" + GetExceptionMessage(e1));
@@ -440,6 +440,7 @@ namespace bibunsho
                     {
                         msgf.Invoke("コピーに失敗。もともとのフォルダからのインストールを行います。" + GetExceptionMessage(e2));
                         tempuse = false;
+                        isopath = TeXLivePath;
                         try
                         {
                             DeleteDir(temppath);
@@ -580,16 +581,18 @@ namespace bibunsho
                     FileName = texlive_bindir + @"\tlmgr.bat",
                     Arguments = "option repository https://texlive.texjp.org/current/tlnet",
                     CreateNoWindow = true,
-                    UseShellExecute = false
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
                 };
 
                 p.OutputDataReceived += (s, e) =>
                 {
-                    msgf.Invoke(e.Data);
+                    if (e.Data != null) msgf.Invoke(e.Data + "\n");
                 };
                 p.ErrorDataReceived += (s, e) =>
                 {
-                    msgf.Invoke(e.Data);
+                    if (e.Data != null) msgf.Invoke(e.Data + "\n");
                 };
                 // A tlmgr failure is only logged, and setup continues.
                 try
@@ -600,6 +603,8 @@ namespace bibunsho
                     }
                     else
                     {
+                        p.BeginOutputReadLine();
+                        p.BeginErrorReadLine();
                         p.WaitForExit();
                     }
                 }
@@ -637,9 +642,8 @@ namespace bibunsho
             string tex_installed = "" ;
             string tl_bin64 = TeXLive.Getbin64dir(texlive_dir);
             // The first machine PATH entry that holds pdftex.exe decides. If it is this install's
-            // 32-bit folder, or on a 64-bit OS its 64-bit folder, the result is "first"; on a
-            // 64-bit OS any other folder gives "system". Paths are compared as full paths,
-            // lower-cased.
+            // 32-bit folder, or on a 64-bit OS its 64-bit folder, the result is "first"; any other
+            // folder gives "system". Paths are compared as full paths, lower-cased.
             foreach (var p1 in patharray)
             {
                 if (p1 == "") continue;
@@ -654,6 +658,11 @@ namespace bibunsho
                                 tex_installed = "system";
                                 break;
                             }
+                        }
+                        else
+                        {
+                            tex_installed = "system";
+                            break;
                         }
                     }
                     tex_installed = "first";
@@ -680,6 +689,11 @@ namespace bibunsho
                                     tex_installed = "user";
                                     break;
                                 }
+                            }
+                            else
+                            {
+                                tex_installed = "user";
+                                break;
                             }
                         }
                         tex_installed = "first";
